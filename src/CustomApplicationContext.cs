@@ -93,6 +93,11 @@ namespace RenreRa
                 CreaDataTable();
 
                 UtenteConfig();
+
+                wbc = new WebClient();
+                wbc.DownloadFileCompleted += new AsyncCompletedEventHandler(wbc_DownloadFileCompleted);
+                // Sets versionLocale, which the cloud log reports.
+                ControllaNuovaVersione();
                 try
                 {
                     // Exceptions thrown inside LogSuAzure stay in the task. This catch only sees a
@@ -792,7 +797,7 @@ namespace RenreRa
             CloudTableClient tableClient = null;
             try
             {
-                string storageConnectionString = "DefaultEndpointsProtocol=https;AccountName=<storage-account>;AccountKey=<storage-account-key>";
+                string storageConnectionString = ConfigurationManager.AppSettings["StorageConnectionString"];
 
                 // Retrieve the storage account from the connection string.
                 storageAccount = CloudStorageAccount.Parse(storageConnectionString);
@@ -927,7 +932,7 @@ namespace RenreRa
             CloudTableClient tableClient = null;
             try
             {
-                string storageConnectionString = "DefaultEndpointsProtocol=https;AccountName=<storage-account>;AccountKey=<storage-account-key>";
+                string storageConnectionString = ConfigurationManager.AppSettings["StorageConnectionString"];
                 // Retrieve the storage account from the connection string.
                 storageAccount = CloudStorageAccount.Parse(storageConnectionString);
                 tableClient = storageAccount.CreateCloudTableClient();
