@@ -301,11 +301,9 @@ namespace RenreRa
 
         public void OnTimer(object sender, System.Timers.ElapsedEventArgs args)
         {
-            // Integer division: 100 / Count is truncated before it becomes a double, so 2 folders
-            // give 50, 3 give 33 and more than 100 give 0. An empty folder list makes this line
-            // throw. Example with 2 folders: 35 points for missing decoys and 15 for extra files,
-            // per folder.
-            double percTotale = 100 / DirectorDaControllare.Count;
+            // Each folder weighs 100 / Count: 2 folders give 50, 3 give 33.3. Example with 2
+            // folders: 35 points for missing decoys and 15 for extra files, per folder.
+            double percTotale = 100.0 / DirectorDaControllare.Count;
             double percParzialeSuDirectory = percTotale * 70 / 100;
             double percParzialeSuNumero = percTotale * 30 / 100;
 
@@ -364,17 +362,16 @@ namespace RenreRa
                 percParziale = percParzialeSuDirectory - (percParzialeSuDirectory / numeroRicercato) * TrovatoFilename;
                 probabilita = probabilita + percParziale;
 
-                // probabilita is summed across folders and never reset. Once it reaches 1, this
-                // folder and every folder checked after it go into the list, even if they are
-                // intact.
-                if (probabilita >= 1)
+                // probabilita is summed across folders and decides the alert below; a folder goes
+                // into the list only when its own share reaches 1.
+                if (percParziale + percParziale2 >= 1)
                 {
                     directoryInfette.Add(path);
                 }
             }
 
-            // A threshold of 1 means a single missing decoy, or a single extra file, in any folder
-            // is enough to raise the alert whenever there are 100 folders or fewer.
+            // A threshold of 1 means a single missing decoy in any folder is enough to raise the
+            // alert with up to 11 folders, and a single extra file with up to 5.
             if (probabilita >= 1)
             {
                 //ICONA ALERT
@@ -395,7 +392,7 @@ namespace RenreRa
                     {
                         if (row["EmailAddress"] != DBNull.Value && row["EmailAddress"].ToString().Trim().Length > 0)
                         {
-                            SendEmail(row["EmailAddress"].ToString(), directoryInfette);
+                            SendEmail(row["EmailAddress"].ToString().Trim(), directoryInfette);
                         }
                     }
                 }
@@ -1022,9 +1019,9 @@ namespace RenreRa
             string resourcefilename = fileNameInstallazione;
             filesave = Path.Combine(pathsave, resourcefilename);
 
-            // Completion is judged only by the file being present at that path; the error and
-            // cancel flags in e are not read.
-            if (File.Exists(filesave))
+            // A failed download still leaves an empty file at that path, so completion is judged
+            // by the error and cancel flags in e as well.
+            if (File.Exists(filesave) && e.Error == null && !e.Cancelled)
             {
                 string title = Bralarex.Risorse.Vocabolario.newVersionAvailable;
                 string msg = Bralarex.Risorse.Vocabolario.DownloadCompleted + "." + Environment.NewLine;
@@ -1080,8 +1077,7 @@ namespace RenreRa
             {
                 MailAddress m = new MailAddress(email);
                 // Accepts only a bare address that matches the input exactly. Display-name forms
-                // and leading or trailing spaces are rejected, even though OnTimer trims only for
-                // its emptiness test.
+                // and leading or trailing spaces are rejected; OnTimer hands in trimmed addresses.
                 return m.Address == email;
             }
             catch

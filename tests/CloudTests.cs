@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using BralarexC.Funzioni;
@@ -69,6 +70,19 @@ namespace RenreRa.Tests
                 Prova.Avvia(messaggi, DialogResult.No).ExitThread();
                 Assert.StartsWith("RenreRa New version available: ", Assert.Single(messaggi));
                 Assert.False(File.Exists(installazione));
+
+                // Yes: the download from the unreachable site fails, and nothing says it completed.
+                messaggi.Clear();
+                WebClient wbc = Prova.Campo<WebClient>(Prova.Avvia(messaggi, DialogResult.Yes), "wbc");
+                messaggi.AddRange(Prova.RispondiAiMessaggi(() =>
+                {
+                    for (int i = 0; i < 50 && (wbc.IsBusy || i < 5); i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(100);
+                    }
+                }));
+                Assert.Single(messaggi);
 
                 ultima.Versione = VersioneLocale;
                 tabella.Execute(TableOperation.InsertOrReplace(ultima));

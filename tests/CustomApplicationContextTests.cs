@@ -60,7 +60,7 @@ namespace RenreRa.Tests
             string esca = Path.Combine(Prova.Documenti, "IMG_0143.jpg");
             File.Move(esca, esca + ".locked");
             List<string> messaggi = Prova.RispondiAiMessaggi(() => contesto.OnTimer(null, null));
-            Assert.StartsWith("ALERT PROBABLY VIRUS CRYPTOLOCKER: P: ", Assert.Single(messaggi));
+            Assert.StartsWith("ALERT PROBABLY VIRUS CRYPTOLOCKER: P: 3.8888", Assert.Single(messaggi));
             Assert.Equal("Bralarex Vs CryptoLocker ALERT VIRUS", notifyIcon.Text);
             Assert.Equal(Color.FromArgb(0xd3, 0x2f, 0x2f).ToArgb(), notifyIcon.Icon.ToBitmap().GetPixel(8, 8).ToArgb());
             Assert.Equal(20000, timer.Interval);
@@ -78,7 +78,7 @@ namespace RenreRa.Tests
         [Fact]
         public void AlertMail_ReachesTheValidContactsAndNamesTheChangedFolder()
         {
-            Prova.ScriviConfig("uno@example.org", "not an address");
+            Prova.ScriviConfig(" uno@example.org", "not an address");
             CustomApplicationContext contesto = Prova.Avvia();
             File.Delete(Path.Combine(Prova.Documenti, "bralarex.doc"));
 
@@ -90,6 +90,7 @@ namespace RenreRa.Tests
                 Assert.Equal(2, smtp.Mail.Count);
                 Assert.StartsWith("<info@vendor.example>", smtp.Mail[0]);
                 Assert.Contains(Prova.Documenti, smtp.Mail[0]);
+                Assert.DoesNotContain(Prova.Desktop, smtp.Mail[0]);
                 Assert.StartsWith("<uno@example.org>", smtp.Mail[1]);
             }
             contesto.ExitThread();
