@@ -31,7 +31,6 @@ namespace Bralarex.UserControls.Cs
             {
                 tabella.Rows.Add(email.GetAttribute("value"));
             }
-            tabella.AcceptChanges();
 
             gridEmailAddresses.Name = "gridEmailAddresses";
             gridEmailAddresses.Dock = DockStyle.Fill;
