@@ -160,7 +160,7 @@ namespace RenreRa
                 introForm = new IntroForm();
                 // Clearing the field on close lets the next request build a new window instead of
                 // activating a closed one.
-                introForm.Closed += new EventHandler(mainForm_Closed);
+                introForm.Closed += new EventHandler(introForm_Closed);
                 // The WPF window runs inside the WinForms message loop. Without this call,
                 // keyboard input does not reach the modeless window.
                 System.Windows.Forms.Integration.ElementHost.EnableModelessKeyboardInterop(introForm);
@@ -233,7 +233,7 @@ namespace RenreRa
             detailsForm = null;
         }
 
-        void mainForm_Closed(object sender, EventArgs e)
+        void introForm_Closed(object sender, EventArgs e)
         {
             introForm = null;
         }
