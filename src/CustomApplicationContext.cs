@@ -31,8 +31,8 @@ namespace RenreRa
         private static readonly string IconAlertFileName = "bralarex_alert.ico";
         private static readonly string DefaultTooltip = "Bralarex Vs CryptoLocker";
 
-        List<string> DirectorDaControllare;
-        List<string> DirectorDaControllareForse;
+        List<string> DirectoryDaControllare;
+        List<string> DirectoryDaControllareForse;
         List<string> FileDaCercare;
         private readonly DirectoryDaControllareManager myManager;
 
@@ -295,7 +295,7 @@ namespace RenreRa
             base.ExitThreadCore();
         }
 
-        #region CONTROLLLA LE CARTELLE
+        #region CONTROLLA LE CARTELLE
 
         // Specify what you want to happen when the Elapsed event is raised. 
 
@@ -303,7 +303,7 @@ namespace RenreRa
         {
             // Each folder weighs 100 / Count: 2 folders give 50, 3 give 33.3. Example with 2
             // folders: 35 points for missing decoys and 15 for extra files, per folder.
-            double percTotale = 100.0 / DirectorDaControllare.Count;
+            double percTotale = 100.0 / DirectoryDaControllare.Count;
             double percParzialeSuDirectory = percTotale * 70 / 100;
             double percParzialeSuNumero = percTotale * 30 / 100;
 
@@ -321,7 +321,7 @@ namespace RenreRa
 
             List<string> directoryInfette = new List<string>();
 
-            foreach (var item in DirectorDaControllare)
+            foreach (var item in DirectoryDaControllare)
             {
                 path = Path.Combine(item, DIR_CUSCINETTO);
                 percParziale = 0;
@@ -407,14 +407,14 @@ namespace RenreRa
         {
 
             //cartella Documenti e Desktop
-            if (DirectorDaControllareForse == null)
-                DirectorDaControllareForse = new List<string>();
+            if (DirectoryDaControllareForse == null)
+                DirectoryDaControllareForse = new List<string>();
 
             string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal).ToString();
-            DirectorDaControllareForse.Add(path);
+            DirectoryDaControllareForse.Add(path);
 
             path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToString();
-            DirectorDaControllareForse.Add(path);
+            DirectoryDaControllareForse.Add(path);
 
             //Tutte le condivisioni
             using (ManagementClass mcbis = new ManagementClass("Win32_Share"))
@@ -442,7 +442,7 @@ namespace RenreRa
                         // only visible shares get a decoy folder.
                         if (DrivesSharePath.IndexOf("$") == -1)
                         {
-                            DirectorDaControllareForse.Add(DrivesSharePath);
+                            DirectoryDaControllareForse.Add(DrivesSharePath);
                         }
                     }
                 }
@@ -453,10 +453,10 @@ namespace RenreRa
         {
             string path = "";
 
-            if (DirectorDaControllare == null)
-                DirectorDaControllare = new List<string>();
+            if (DirectoryDaControllare == null)
+                DirectoryDaControllare = new List<string>();
 
-            foreach (var item in DirectorDaControllareForse)
+            foreach (var item in DirectoryDaControllareForse)
             {
                 // Only folders where the decoy subfolder exists, or could be created, are
                 // monitored. A share where creation fails is silently skipped.
@@ -469,7 +469,7 @@ namespace RenreRa
                     try { Directory.CreateDirectory(path); } catch { }
                     if (Directory.Exists(path))
                     {
-                        DirectorDaControllare.Add(item);
+                        DirectoryDaControllare.Add(item);
                         CreaFileDaControllare(path);
                     }
                 }
@@ -477,7 +477,7 @@ namespace RenreRa
                 {
                     if (Directory.Exists(path))
                     {
-                        DirectorDaControllare.Add(item);
+                        DirectoryDaControllare.Add(item);
                     }
                 }
             }
@@ -539,7 +539,7 @@ namespace RenreRa
         private void CancellaCartelleUtente()
         {
             string path = "";
-            foreach (var item in DirectorDaControllare)
+            foreach (var item in DirectoryDaControllare)
             {
                 path = Path.Combine(item, DIR_CUSCINETTO);
                 if (Directory.Exists(path))
