@@ -309,7 +309,7 @@ namespace RenreRa
 
             double probabilita = 0;
             double percParziale = 0;
-            double percParziale2 = 0;
+            double percParzialeNumero = 0;
 
             int numeroRicercato = FileDaCercare.Count;
             int TrovatoNumero = 0;
@@ -325,7 +325,7 @@ namespace RenreRa
             {
                 path = Path.Combine(item, DIR_CUSCINETTO);
                 percParziale = 0;
-                percParziale2 = 0;
+                percParzialeNumero = 0;
 
                 TrovatoNumero = 0;
                 TrovatoFilename = 0;
@@ -346,9 +346,9 @@ namespace RenreRa
                     // Each file beyond the expected six adds percParzialeSuNumero / 6. The count
                     // is capped at twice the list, so one folder adds at most the full 30 %.
                     // Example with 2 folders: 9 files give 15 / 6 * 3 = 7.5.
-                    percParziale2 = (percParzialeSuNumero / numeroRicercato) * (TrovatoNumero - numeroRicercato);
+                    percParzialeNumero = (percParzialeSuNumero / numeroRicercato) * (TrovatoNumero - numeroRicercato);
                 }
-                probabilita = probabilita + percParziale2;
+                probabilita = probabilita + percParzialeNumero;
 
                 //con tali nomi
                 foreach (var file in FileDaCercare)
@@ -364,7 +364,7 @@ namespace RenreRa
 
                 // probabilita is summed across folders and decides the alert below; a folder goes
                 // into the list only when its own share reaches 1.
-                if (percParziale + percParziale2 >= 1)
+                if (percParziale + percParzialeNumero >= 1)
                 {
                     directoryInfette.Add(path);
                 }
@@ -417,7 +417,7 @@ namespace RenreRa
             DirectoryDaControllareForse.Add(path);
 
             //Tutte le condivisioni
-            using (ManagementClass mcbis = new ManagementClass("Win32_Share"))
+            using (ManagementClass managementClassShare = new ManagementClass("Win32_Share"))
             {
 
                 using (ManagementClass managementClassPC = new ManagementClass("Win32_computersystem"))
@@ -432,7 +432,7 @@ namespace RenreRa
                         MyPcName = mo["Name"].ToString();
                     }
 
-                    ManagementObjectCollection moc = mcbis.GetInstances();
+                    ManagementObjectCollection moc = managementClassShare.GetInstances();
                     string DrivesSharePath = string.Empty;
                     foreach (ManagementObject mo in moc)
                     {
@@ -1104,7 +1104,7 @@ namespace RenreRa
                 string To = EmailAddress;
                 string MailTitle = Bralarex.Risorse.Vocabolario.Warning;
                 string appname = appName;
-                string cults = System.Threading.Thread.CurrentThread.CurrentUICulture.ToString();
+                string cultura = System.Threading.Thread.CurrentThread.CurrentUICulture.ToString();
                 string MailBody = "user : ";
                 string htmlBodyItaliano = "";
                 string htmlBodyInglese = "";
@@ -1139,7 +1139,7 @@ namespace RenreRa
                 MailBody += "<BR>";
                 MailBody = MailBody + "user " + usr + ". Machine " + mch;
                 MailBody += "<BR>";
-                MailBody = MailBody + "cultura : " + cults; MailBody += "<BR>";
+                MailBody = MailBody + "cultura : " + cultura; MailBody += "<BR>";
                 MailBody = MailBody + "ip interno : " + intIP + " - ip esterno " + extIP; MailBody += "<BR>";
                 MailBody += Bralarex.Risorse.Vocabolario.probabile_computer_infetto;
                 MailBody += "<BR>";
@@ -1147,10 +1147,10 @@ namespace RenreRa
                 MailBody += "<BR>";
                 // The detailed report, with the external IP and the affected folders, goes to the
                 // sender's own address once per contact. The contact gets the shorter body below.
-                string esito1 = Bralarex.Function.Site.SiteEmailManager.SendEmail(From, From, appname, MailTitle, MailBody, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "www.vendor.example", cults);
+                string esito1 = Bralarex.Function.Site.SiteEmailManager.SendEmail(From, From, appname, MailTitle, MailBody, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "www.vendor.example", cultura);
 
                 string esito = "";
-                esito = Bralarex.Function.Site.SiteEmailManager.SendEmail(From, To, appname, MailTitle, htmlBodyInglese, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "", cults);
+                esito = Bralarex.Function.Site.SiteEmailManager.SendEmail(From, To, appname, MailTitle, htmlBodyInglese, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "", cultura);
 
             }
         }
