@@ -44,7 +44,6 @@ namespace RenreRa
         /// deletion all rely on the same value.
         /// </summary>
         string DIR_CUSCINETTO = "aaa_cuscinetto";
-        string dirPath = "";
         string versionLocale = "";
         string fileNameInstallazione = "SetupBralarexDOJ.msi";
 
@@ -102,7 +101,7 @@ namespace RenreRa
                 {
                     // Exceptions thrown inside LogSuAzure stay in the task. This catch only sees a
                     // failure to start it, and LogSuAzure swallows its own errors.
-                    var task = Task.Run(() => LogSuAzure());
+                    Task.Run(() => LogSuAzure());
                 }
                 catch (Exception)
                 {
@@ -410,10 +409,10 @@ namespace RenreRa
             if (DirectoryDaControllareForse == null)
                 DirectoryDaControllareForse = new List<string>();
 
-            string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal).ToString();
+            string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
             DirectoryDaControllareForse.Add(path);
 
-            path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop).ToString();
+            path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
             DirectoryDaControllareForse.Add(path);
 
             //Tutte le condivisioni
@@ -673,7 +672,7 @@ namespace RenreRa
                 {
                     try
                     {
-                        Value = n.Attributes["value"].Value.ToString();
+                        Value = n.Attributes["value"].Value;
                     }
                     catch
                     {
@@ -725,7 +724,7 @@ namespace RenreRa
                         {
                             try
                             {
-                                Value = nChild.Attributes["value"].Value.ToString();
+                                Value = nChild.Attributes["value"].Value;
                             }
                             catch
                             {
@@ -784,7 +783,7 @@ namespace RenreRa
             // registered. If the Run key cannot be opened, rk is null and this throws to the
             // caller's catch.
             if (rk.GetValue(appName) == null)
-                rk.SetValue(appName, System.Windows.Forms.Application.ExecutablePath.ToString());
+                rk.SetValue(appName, System.Windows.Forms.Application.ExecutablePath);
         }
 
         #region INTERAZIONE CON IL CLOUD
@@ -990,7 +989,6 @@ namespace RenreRa
         private void DownloadFile_NuovaVersione()
         {
             string resourceurl = "https://downloads.example/download/";
-            string resourcefilename = fileNameInstallazione;
             //OPZIONE 1 - CARTELLA SUL DESKTOP
             string pathsave = Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
             pathsave = Path.Combine(pathsave, "Bralarex");
@@ -1002,10 +1000,10 @@ namespace RenreRa
             string localUri = null;
 
 
-            remoteUri = resourceurl + resourcefilename;
+            remoteUri = resourceurl + fileNameInstallazione;
             // The installer goes to Desktop\Bralarex. wbc_DownloadFileCompleted rebuilds this same
             // path, so both must change together.
-            localUri = Path.Combine(pathsave, resourcefilename);
+            localUri = Path.Combine(pathsave, fileNameInstallazione);
 
             wbc.DownloadFileAsync(new Uri(remoteUri), localUri);
         }
@@ -1016,8 +1014,7 @@ namespace RenreRa
             string pathsave = Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
             pathsave = Path.Combine(pathsave, "Bralarex");
             string filesave = null;
-            string resourcefilename = fileNameInstallazione;
-            filesave = Path.Combine(pathsave, resourcefilename);
+            filesave = Path.Combine(pathsave, fileNameInstallazione);
 
             // A failed download still leaves an empty file at that path, so completion is judged
             // by the error and cancel flags in e as well.
@@ -1103,10 +1100,8 @@ namespace RenreRa
                 string From = "info@vendor.example";
                 string To = EmailAddress;
                 string MailTitle = Bralarex.Risorse.Vocabolario.Warning;
-                string appname = appName;
                 string cultura = System.Threading.Thread.CurrentThread.CurrentUICulture.ToString();
                 string MailBody = "user : ";
-                string htmlBodyItaliano = "";
                 string htmlBodyInglese = "";
 
                 string usr = Environment.UserName;
@@ -1147,10 +1142,9 @@ namespace RenreRa
                 MailBody += "<BR>";
                 // The detailed report, with the external IP and the affected folders, goes to the
                 // sender's own address once per contact. The contact gets the shorter body below.
-                string esito1 = Bralarex.Function.Site.SiteEmailManager.SendEmail(From, From, appname, MailTitle, MailBody, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "www.vendor.example", cultura);
+                Bralarex.Function.Site.SiteEmailManager.SendEmail(From, From, appName, MailTitle, MailBody, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "www.vendor.example", cultura);
 
-                string esito = "";
-                esito = Bralarex.Function.Site.SiteEmailManager.SendEmail(From, To, appname, MailTitle, htmlBodyInglese, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "", cultura);
+                Bralarex.Function.Site.SiteEmailManager.SendEmail(From, To, appName, MailTitle, htmlBodyInglese, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "", cultura);
 
             }
         }
