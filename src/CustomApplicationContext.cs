@@ -755,24 +755,21 @@ namespace RenreRa
 
         public virtual void AggiornaFileConfigXml(string fileXml)
         {
-            if (this != null)
+            try
             {
-                try
+                if (File.Exists(fileXml))
                 {
-                    if (File.Exists(fileXml))
-                    {
-                        File.Delete(fileXml);
-                    }
+                    File.Delete(fileXml);
                 }
-                catch
-                {
-                }
-                finally
-                {
-                    // Runs even when the delete fails. The file is then rebuilt from the same
-                    // defaults CreaFileConfigXml writes.
-                    CreaFileConfigXml(fileXml);
-                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                // Runs even when the delete fails. The file is then rebuilt from the same
+                // defaults CreaFileConfigXml writes.
+                CreaFileConfigXml(fileXml);
             }
         }
 
