@@ -805,16 +805,11 @@ namespace RenreRa
             {
                 if (storageAccount != null && tableClient != null)
                 {
-                    string machinename = "";
-                    string username = appName;
-
-                    // machinename is always empty at this point, so the partition key is always
-                    // user@machine and the row key is the application name.
-                    if (machinename.Trim().Length == 0)
-                        machinename = Environment.UserName + "@" + Environment.MachineName;
+                    // The partition key is user@machine and the row key is the application name.
+                    string machinename = Environment.UserName + "@" + Environment.MachineName;
 
                     CloudTable table = tableClient.GetTableReference("BralarexSoftwareUser");
-                    TableOperation retrieveOperation = TableOperation.Retrieve<BralarexSoftwareUser>(machinename, username);
+                    TableOperation retrieveOperation = TableOperation.Retrieve<BralarexSoftwareUser>(machinename, appName);
                     TableResult result = table.Execute(retrieveOperation);
                     BralarexSoftwareUser updateEntity = null;
 
@@ -866,7 +861,7 @@ namespace RenreRa
                     }
                     else
                     {
-                        updateEntity = new BralarexSoftwareUser(machinename, username);
+                        updateEntity = new BralarexSoftwareUser(machinename, appName);
                         updateEntity.Timestamp = DateTime.Now;
                         updateEntity.Licenza = "FREE";
 
