@@ -30,7 +30,7 @@ namespace RenreRa.Tests
             BralarexSoftwareUser vecchia = (BralarexSoftwareUser)tabella.Execute(TableOperation.Retrieve<BralarexSoftwareUser>(chiave, "RenreRa")).Result;
             if (vecchia != null)
             {
-                tabella.Execute(TableOperation.Delete(vecchia));
+                Cancella(tabella, vecchia);
             }
             Prova.ScriviConfig();
 
@@ -41,6 +41,21 @@ namespace RenreRa.Tests
 
             Prova.Avvia().ExitThread();
             Assert.Equal(prima.PrimoAccesso, Attendi(tabella, chiave, 2).PrimoAccesso);
+        }
+
+        /// <summary>
+        /// Mono may fail a request with "Error writing headers" after the emulator has carried it
+        /// out; the library's retry then finds the row already deleted.
+        /// </summary>
+        static void Cancella(CloudTable tabella, ITableEntity riga)
+        {
+            try
+            {
+                tabella.Execute(TableOperation.Delete(riga));
+            }
+            catch (StorageException ex) when (ex.RequestInformation.HttpStatusCode == 404)
+            {
+            }
         }
 
         static BralarexSoftwareUser Attendi(CloudTable tabella, string chiave, int numeroEsecuzioni)
@@ -92,7 +107,7 @@ namespace RenreRa.Tests
             }
             finally
             {
-                tabella.Execute(TableOperation.Delete(ultima));
+                Cancella(tabella, ultima);
             }
 
             // Parts compare as numbers.
