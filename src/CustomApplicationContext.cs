@@ -1132,11 +1132,13 @@ namespace RenreRa
                 MailBody += "<BR>";
                 MailBody += directoryInf;
                 MailBody += "<BR>";
+                // The SMTP password is the setting SmtpPassword, so the binary holds none.
+                string smtpPassword = ConfigurationManager.AppSettings["SmtpPassword"];
                 // The detailed report, with the external IP and the affected folders, goes to the
                 // sender's own address once per contact. The contact gets the shorter body below.
-                Bralarex.Function.Site.SiteEmailManager.SendEmail(From, From, appName, MailTitle, MailBody, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "www.vendor.example", cultura);
+                Bralarex.Function.Site.SiteEmailManager.SendEmail(From, From, appName, MailTitle, MailBody, "", "smtp.mail.example", 25, "info@vendor.example", smtpPassword, "www.vendor.example", cultura);
 
-                Bralarex.Function.Site.SiteEmailManager.SendEmail(From, To, appName, MailTitle, htmlBodyInglese, "", "smtp.mail.example", 25, "info@vendor.example", "<smtp-password>", "", cultura);
+                Bralarex.Function.Site.SiteEmailManager.SendEmail(From, To, appName, MailTitle, htmlBodyInglese, "", "smtp.mail.example", 25, "info@vendor.example", smtpPassword, "", cultura);
 
             }
         }
