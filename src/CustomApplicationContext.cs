@@ -274,6 +274,12 @@ namespace RenreRa
 
         protected override void ExitThreadCore()
         {
+            // The watch stops first, so that no later tick takes the removal of the decoys for an
+            // attack.
+            if (timer != null)
+            {
+                timer.Dispose();
+            }
             // The decoys are removed before the windows close, and the tray icon is hidden last so
             // it does not linger after exit.
             CancellaCartelleUtente();
