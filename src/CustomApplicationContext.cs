@@ -339,8 +339,9 @@ namespace RenreRa
                 di = new DirectoryInfo(path);
 
                 // Counts every file in the decoy folder, not only the decoy names, so any file the
-                // user drops here counts toward the "multiplied" share.
-                TrovatoNumero = di.GetFiles().Length;
+                // user drops here counts toward the "multiplied" share. A folder that is gone counts
+                // as empty, so all its decoys are missing.
+                TrovatoNumero = di.Exists ? di.GetFiles().Length : 0;
                 if (TrovatoNumero >= numeroRicercato * 2)
                 {
                     TrovatoNumero = numeroRicercato * 2;

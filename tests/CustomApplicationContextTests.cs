@@ -71,6 +71,10 @@ namespace RenreRa.Tests
             Assert.Single(Prova.RispondiAiMessaggi(() => contesto.OnTimer(null, null)));
             Assert.Equal(40000, timer.Interval);
 
+            // A decoy folder gone counts as all its decoys missing.
+            Directory.Delete(Prova.Desktop, true);
+            Assert.StartsWith("ALERT PROBABLY VIRUS CRYPTOLOCKER: P: 23.333", Assert.Single(Prova.RispondiAiMessaggi(() => contesto.OnTimer(null, null))));
+
             contesto.ExitThread();
             Directory.Delete(Path.GetDirectoryName(condivisa));
         }
